@@ -1,0 +1,20 @@
+using System.Net.Http;
+
+namespace Evvibex.Host.Services;
+
+/// Downloads update assets over <see cref="HappyEyeballs"/>-tuned sockets instead of Velopack's
+/// bare <c>new HttpClient()</c>, so a stale AAAA record can't hand us a dead IPv6 egress for a
+/// large download. All the parsing/cancellation behaviour is the inherited HttpClient base's;
+/// only the client's construction changes.
+public sealed class HappyEyeballsFileDownloader : Velopack.Sources.HttpClientFileDownloader
+{
+    protected override HttpClient CreateHttpClient(string? authorization, string? accept, double timeout)
+    {
+        var client = new HttpClient(HappyEyeballs.CreateHandler(), disposeHandler: true);
+        client.DefaultRequestHeaders.UserAgent.Add(UserAgent);
+        if (authorization != null) client.DefaultRequestHeaders.Add("Authorization", authorization);
+        if (accept != null) client.DefaultRequestHeaders.Add("Accept", accept);
+        client.Timeout = TimeSpan.FromMinutes(timeout);
+        return client;
+    }
+}

@@ -1,0 +1,76 @@
+using System.Windows.Input;
+using Key = System.Windows.Input.Key;
+
+namespace Evvibex.Host.Services;
+
+/// What the shortcuts overlay lists.
+public sealed record ShortcutSection(string Heading, IReadOnlyList<ShortcutRow> Rows);
+public sealed record ShortcutRow(string Description, IReadOnlyList<string> Keys, bool Mac, string? Note);
+
+public static class KeyboardShortcuts
+{
+    /// Ctrl+Shift+/ - opens the keyboard shortcuts overlay.
+    public static bool IsPanelChord(Key key, ModifierKeys modifiers) =>
+        key == Key.OemQuestion && modifiers == (ModifierKeys.Control | ModifierKeys.Shift);
+
+    public static readonly IReadOnlyList<ShortcutSection> Sections =
+    [
+        new("General",
+        [
+            new("Command palette", ["Ctrl+K"], false, null),
+            new("Keyboard shortcuts", ["Ctrl+Shift+/"], false, null),
+            new("Close a dialog or panel", ["Esc"], false, null),
+        ]),
+
+        new("Tab list",
+        [
+            new("Rename the focused tab", ["F2"], false, null),
+            new("Tab menu", ["Shift+F10", "Menu"], false, null),
+            new("Move the focused tab up / down", ["Alt+↑", "Alt+↓"], true, "Or drag it"),
+        ]),
+
+        new("Terminal",
+        [
+            new("Copy selection", ["Ctrl+Shift+C"], false, null),
+            new("Paste", ["Ctrl+V", "Ctrl+Shift+V"], false, null),
+            new("Find in terminal", ["Ctrl+Shift+F"], false, null),
+            new("Next / previous match", ["Enter", "Shift+Enter"], true, "In the find bar"),
+            new("Previous / next prompt", ["Ctrl+↑", "Ctrl+↓"], true, "Needs shell integration"),
+            new("Open a link", ["Ctrl+Click"], false, null),
+            new("Zoom in / out", ["Ctrl+=", "Ctrl+-"], true, "Or Ctrl+mouse wheel"),
+            new("Reset zoom", [""], false, null),
+        ]),
+
+        new("Multi-line paste warning",
+        [
+            new("Paste anyway", ["Ctrl+Enter"], false, null),
+            new("Cancel", ["Esc"], false, null),
+        ]),
+
+        new("Compose bar",
+        [
+            new("Send", ["Enter"], false, "When “Enter to send” is on"),
+            new("New line", ["Shift+Enter"], false, null),
+        ]),
+    ];
+}
+
+/// Terminal zoom helpers - font sizes in pixels, kept between Min and Max.
+public static class TerminalZoom
+{
+    public const int Min = 8;
+    public const int Max = 24;
+    public const int Default = 13;
+
+    public static int Clamp(int fontSizePx) => Math.Clamp(fontSizePx, Min, Max);
+
+    /// The new font size for a zoom step ("in", "out", "reset"), or null if the step isn't
+    /// recognized.
+    public static int? Apply(int currentPx, string step) => step switch
+    {
+        "in" => Clamp(currentPx + 1),
+        "out" => Clamp(currentPx - 1),
+        "reset" => Default,
+        _ => null,
+    };
+}
