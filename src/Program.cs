@@ -1,6 +1,5 @@
 using Velopack;
 using Velopack.Locators;
-using NuGet.Versioning;
 using Evvibex.Host.Native;
 using Evvibex.Host.Services;
 
@@ -21,8 +20,8 @@ public static class Program
         // Velopack hooks run before anything else; install and update invocations may exit here,
         // so no window or identity setup may precede this call.
         VelopackApp.Build()
-            .WithFirstRun(v => ProcessLaunchInfo.VelopackFirstRunVersion = v?.ToString())
-            .WithRestarted(v => ProcessLaunchInfo.VelopackRestartedFromVersion = v?.ToString())
+            .OnFirstRun(v => ProcessLaunchInfo.VelopackFirstRunVersion = v?.ToString())
+            .OnRestarted(v => ProcessLaunchInfo.VelopackRestartedFromVersion = v?.ToString())
             .Run();
         // Process AppUserModelID BEFORE any window exists.
         AppIdentity.Apply();

@@ -8,12 +8,11 @@ namespace Evvibex.Host.Services;
 /// only the client's construction changes.
 public sealed class HappyEyeballsFileDownloader : Velopack.Sources.HttpClientFileDownloader
 {
-    protected override HttpClient CreateHttpClient(string? authorization, string? accept, double timeout)
+    protected override HttpClient CreateHttpClient(IDictionary<string, string>? headers, double timeout)
     {
         var client = new HttpClient(HappyEyeballs.CreateHandler(), disposeHandler: true);
         client.DefaultRequestHeaders.UserAgent.Add(UserAgent);
-        if (authorization != null) client.DefaultRequestHeaders.Add("Authorization", authorization);
-        if (accept != null) client.DefaultRequestHeaders.Add("Accept", accept);
+        if (headers != null) foreach (var header in headers) client.DefaultRequestHeaders.Add(header.Key, header.Value);
         client.Timeout = TimeSpan.FromMinutes(timeout);
         return client;
     }

@@ -3,10 +3,6 @@ using Key = System.Windows.Input.Key;
 
 namespace Evvibex.Host.Services;
 
-/// What the shortcuts overlay lists.
-public sealed record ShortcutSection(string Heading, IReadOnlyList<ShortcutRow> Rows);
-public sealed record ShortcutRow(string Description, IReadOnlyList<string> Keys, bool Mac, string? Note);
-
 public static class KeyboardShortcuts
 {
     /// Ctrl+Shift+/ - opens the keyboard shortcuts overlay.

@@ -66,8 +66,8 @@ public partial class SettingsWindow : Window
 
         switch (settings.Settings.Theme)
         {
-            case ThemeMode.Light: ThemeLightRadio.IsChecked = true; break;
-            case ThemeMode.Dark: ThemeDarkRadio.IsChecked = true; break;
+            case Models.ThemeMode.Light: ThemeLightRadio.IsChecked = true; break;
+            case Models.ThemeMode.Dark: ThemeDarkRadio.IsChecked = true; break;
             default: ThemeSystemRadio.IsChecked = true; break;
         }
         switch (settings.Settings.Contrast)
@@ -288,7 +288,7 @@ public partial class SettingsWindow : Window
     {
         if (_initializing) return;
         // Any sender other than Dark or Light is treated as the system setting.
-        var mode = sender == ThemeDarkRadio ? ThemeMode.Dark : sender == ThemeLightRadio ? ThemeMode.Light : ThemeMode.System;
+        var mode = sender == ThemeDarkRadio ? Models.ThemeMode.Dark : sender == ThemeLightRadio ? Models.ThemeMode.Light : Models.ThemeMode.System;
         _theme.SetTheme(mode);
     }
 
