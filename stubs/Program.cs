@@ -1,0 +1,2 @@
+// STAND-IN for Cybelia Core and the Evvibex server: see StubServer.cs.
+Evvibex.Stubs.StubServer.Build(args).Run();
