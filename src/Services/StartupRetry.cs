@@ -27,8 +27,10 @@ public static class StartupRetry
                 await attempt(ct);
                 return;
             }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
+            catch (Exception ex)
             {
+                // A failure that lands after Quit ends the retries like the quit itself.
+                ct.ThrowIfCancellationRequested();
                 onRetry(ex, n, wait);
             }
             await Task.Delay(wait, ct);
