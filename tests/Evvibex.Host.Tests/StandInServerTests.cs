@@ -44,6 +44,7 @@ public class StandInServerTests(StubFixture stub) : IClassFixture<StubFixture>
         using var sessions = Support.Sessions(hub);
         await sessions.InitializeAsync(CancellationToken.None);
         EvvibexTab tab = await sessions.StartAsync("remote", LinuxShell.Sh, null, null);
+        await Support.WaitFor(() => ActiveSessions(settings).Contains(tab.Id), "the session to be announced");
 
         using var other = new HttpClient();
         other.DefaultRequestHeaders.Authorization = new("Bearer", settings.Secrets.HostKeyToken);
