@@ -2,7 +2,7 @@
 // posts back what the user does, as JSON messages over WebView2's channel.
 const host = window.chrome.webview;
 const send = message => host.postMessage(message);
-const term = new Terminal({ allowProposedApi: true });
+const term = new Terminal();
 const fit = new FitAddon.FitAddon();
 term.loadAddon(fit);
 term.open(document.getElementById('terminal'));

@@ -55,6 +55,13 @@ public class AuthTests
         Assert.StartsWith("Couldn't register this computer with your account. Your sign-in needs to be confirmed again", ex.Message);
     }
 
+    [Fact]
+    public async Task AnErrorBodyThatIsNotJsonFallsBackToTheStatusLine()
+    {
+        var res = new HttpResponseMessage(HttpStatusCode.BadGateway) { Content = new StringContent("<html>proxy</html>") };
+        Assert.Equal(("(502 Bad Gateway)", (string?)null), await ApiErrors.ReadAsync(res));
+    }
+
     private sealed class FixedCode(string? code) : IAuthorizationCodeSource
     {
         public Task<string?> GetCodeAsync(string coreBaseUrl, string clientId, string redirectUri) => Task.FromResult(code);
