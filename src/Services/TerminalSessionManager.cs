@@ -105,8 +105,11 @@ public sealed class TerminalSessionManager : IDisposable
     /// Input typed in a tab: to its shell, and to the rest of its broadcast group.
     public void Write(Guid tabId, string data)
     {
+        // The group as it was when typed: an "exit" can end this tab, and its group membership,
+        // before the copies are written.
+        IReadOnlyList<Guid> targets = Broadcast.TargetsFor(tabId);
         WriteTo(tabId, data);
-        foreach (Guid target in Broadcast.TargetsFor(tabId))
+        foreach (Guid target in targets)
         {
             WriteTo(target, data);
         }

@@ -66,14 +66,15 @@ public class SessionTests : IDisposable
             Assert.DoesNotContain("to-all", _output[c.Id].ToString());
         }
 
-        var closed = new List<EvvibexTab>();
-        _sessions.TabClosed += closed.Add;
+        // Grouped, both a and b get the exit, and their ends arrive on two threads at once.
+        var closed = new System.Collections.Concurrent.ConcurrentQueue<EvvibexTab>();
+        _sessions.TabClosed += closed.Enqueue;
         _sessions.Write(a.Id, "exit\r");
         await Support.WaitFor(() => closed.Contains(a), "tab a to end");
         Assert.DoesNotContain(a, _sessions.Tabs);
         Assert.False(_sessions.Broadcast.Contains(a.Id));
 
-        _sessions.Close(b);
+        await Support.WaitFor(() => closed.Contains(b), "tab b to end");
         Assert.Equal([c], _sessions.Tabs);
     }
 
