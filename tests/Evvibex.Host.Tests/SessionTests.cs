@@ -76,6 +76,8 @@ public class SessionTests : IDisposable
 
         await Support.WaitFor(() => closed.Contains(b), "tab b to end");
         Assert.Equal([c], _sessions.Tabs);
+        _sessions.Close(c);
+        Assert.Empty(_sessions.Tabs);
     }
 
     public void Dispose() => _sessions.Dispose();
