@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         {
             _welcome = new GettingStartedView(GettingStartedVariant.Welcome, _settings, Checklist());
             _welcome.NewTerminalRequested += () => _ = NewTabAsync();
-            _welcome.HowItWorksRequested += () => OpenHelp("basics");
+            _welcome.HowItWorksRequested += () => OpenHelp("basics", "how-it-works");
             _welcome.Dismissed += ShowActive;
             WelcomeHost.Content = _welcome;
         }
@@ -415,9 +415,9 @@ public partial class MainWindow : Window
         _ => "Not connected to Evvibex",
     };
 
-    private void OpenHelp(string? tab = null)
+    private void OpenHelp(string? tab = null, string? focusItem = null)
     {
-        var help = new HelpWindow(_settings, _theme.IsDark, Checklist(), tab) { Owner = this };
+        var help = new HelpWindow(_settings, _theme.IsDark, Checklist(), tab, focusItem) { Owner = this };
         help.NewTerminalRequested += () => _ = NewTabAsync();
         // Its checklist can change whether the welcome shows.
         help.Closed += (_, _) => ShowActive();

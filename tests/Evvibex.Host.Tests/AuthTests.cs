@@ -45,6 +45,18 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task TheRecoveryGrantNeedsAnInteractiveSignInFirst()
+    {
+        var server = new CoreHandler();
+        var auth = new CybeliaAuthService(Support.Config(Core), Support.Settings(), new CryptoService(), new HttpClient(server), new FixedCode("c"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => auth.GetRecoveryGrantAsync());
+
+        Assert.True(await auth.SignInInteractivelyAsync());
+        Assert.Equal(new RecoveryGrant("recovery-private", new DateTime(2030, 1, 1)), await auth.GetRecoveryGrantAsync());
+        Assert.Contains("Bearer access-1", server.Requests["/api/recovery/grant"]);
+    }
+
+    [Fact]
     public async Task MfaRequiredBecomesAPlainSentence()
     {
         var server = new CoreHandler { HostKeyError = """{"error":"MFA needed","code":"mfa_required"}""" };
@@ -83,6 +95,7 @@ public class AuthTests
                 "/api/host-keys" when HostKeyError != null => Json(HostKeyError, HttpStatusCode.Forbidden),
                 "/api/host-keys" => Json("""{"plainToken":"host-key-1"}"""),
                 "/api/recovery/public-key" => Json("""{"publicKeyBase64":"recovery-public"}"""),
+                "/api/recovery/grant" => Json("""{"privateKeyBase64":"recovery-private","expiresAt":"2030-01-01T00:00:00Z"}"""),
                 _ => Json("""{"error":"not found","code":"not_found"}""", HttpStatusCode.NotFound),
             };
         }
