@@ -305,14 +305,16 @@ public partial class App : Application
         };
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // AppHost is still null when the single-instance check fails or StartHostAsync throws
         // before assigning it, despite the null! initializer.
         if (AppHost is not null)
         {
-            // base.OnExit runs only after the host's services have stopped and been disposed.
-            await AppHost.StopAsync();
+            // base.OnExit runs only after the host's services have stopped and been disposed: this
+            // blocks, as an await would hand back to WPF, which ends the process meanwhile. Nothing
+            // in the stop needs the UI thread (hosted services run on the thread pool).
+            AppHost.StopAsync().GetAwaiter().GetResult();
             AppHost.Dispose();
         }
         base.OnExit(e);

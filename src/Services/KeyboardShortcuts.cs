@@ -34,7 +34,7 @@ public static class KeyboardShortcuts
             new("Previous / next prompt", ["Ctrl+↑", "Ctrl+↓"], true, "Needs shell integration"),
             new("Open a link", ["Ctrl+Click"], false, null),
             new("Zoom in / out", ["Ctrl+=", "Ctrl+-"], true, "Or Ctrl+mouse wheel"),
-            new("Reset zoom", [""], false, null),
+            new("Reset zoom", ["Ctrl+0"], false, null),
         ]),
 
         new("Multi-line paste warning",
