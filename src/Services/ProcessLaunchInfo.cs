@@ -22,8 +22,8 @@ internal static class ProcessLaunchInfo
     public static void Log(ILogger logger)
     {
         string exe = Environment.ProcessPath ?? "(unknown)";
-        string version = System.Reflection.Assembly.GetEntryAssembly()?
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?
+        string version = Assembly.GetEntryAssembly()?
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion ?? "(unknown)";
         logger.LogInformation(
             "Evvibex {Version} starting: pid {Pid}, exe {Exe}, started {StartTime:yyyy-MM-dd HH:mm:ss.fff}.",
