@@ -42,7 +42,7 @@ public partial class HelpWindow : Window
         // A tab is chosen by its XAML Tag; an unknown or null id falls back to the first tab,
         // Getting started.
         SectionTabs.SelectedItem = SectionTabs.Items.OfType<TabItem>().FirstOrDefault(t => (string?)t.Tag == tabId)
-                                   ?? (object)SectionTabs.Items[0];
+                                   ?? SectionTabs.Items[0];
         SourceInitialized += (_, _) =>
         {
             DwmMica.SetImmersiveDarkMode(new System.Windows.Interop.WindowInteropHelper(this).Handle, isDark);
