@@ -26,13 +26,13 @@ public sealed class GettingStartedView : UserControl
     private ChecklistState _state;
 
     /// <summary>Raised on any action that launches a terminal.</summary>
-    public event System.Action? NewTerminalRequested;
+    public event Action? NewTerminalRequested;
 
     /// <summary>Raised when the user asks how Evvibex works.</summary>
-    public event System.Action? HowItWorksRequested;
+    public event Action? HowItWorksRequested;
 
     /// <summary>Raised when the user declines the welcome tab.</summary>
-    public event System.Action? Dismissed;
+    public event Action? Dismissed;
 
     /// <summary>Creates the surface for one window mode.</summary>
     public GettingStartedView(GettingStartedVariant variant, SettingsService settings, ChecklistState state)
@@ -71,7 +71,7 @@ public sealed class GettingStartedView : UserControl
                 : AutomationHeadingLevel.Level2);
         panel.Children.Add(title);
 
-        var intro = Text(welcome.Intro.Desktop, 13.0, "VyColorTextSecondary");
+        var intro = Text(welcome.Intro.Desktop, 13, "VyColorTextSecondary");
         intro.Margin = new Thickness(0, 6, 0, 16);
         intro.LineHeight = 20;
         panel.Children.Add(intro);
