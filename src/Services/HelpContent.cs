@@ -19,7 +19,7 @@ public sealed record HelpSection(string Id, IReadOnlyList<HelpItem> DesktopItems
 public sealed record HelpContentModel(WelcomeContent Welcome, IReadOnlyList<HelpSection> Sections, IReadOnlyList<HelpLink> Links)
 {
     /// The section holding the item, and the item; null for an unknown id.
-    public (HelpSection, HelpItem)? FindItem(string id)
+    public (HelpSection Section, HelpItem Item)? FindItem(string id)
     {
         foreach (var section in Sections)
         {

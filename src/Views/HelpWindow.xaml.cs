@@ -35,7 +35,7 @@ public partial class HelpWindow : Window
         BuildAbout(h);
 
         // Land on the requested section, then frame the matching item.
-        string? tabId = focusItem is not null ? h.FindItem(focusItem)?.Item1.Id : null;
+        string? tabId = focusItem is not null ? h.FindItem(focusItem)?.Section.Id : null;
         // A focus item decides the tab over the explicit tab argument; tab is only used when no
         // item matches.
         tabId ??= tab;

@@ -95,7 +95,7 @@ public class RulesTests
         {
             Assert.Single(help.Sections, s => s.Id == id);
         }
-        Assert.Equal("basics", help.FindItem("how-it-works")?.Item1.Id);
+        Assert.Equal("basics", help.FindItem("how-it-works")?.Section.Id);
         Assert.Null(help.FindItem("no-such-item"));
         Assert.All(help.Links, l => Assert.True(Uri.IsWellFormedUriString(l.Url, UriKind.Absolute)));
         // Every checklist item is one the app can tick.
