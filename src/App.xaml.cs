@@ -78,7 +78,7 @@ public partial class App : Application
             // Opt-in PIN lock: the lock screen comes before the main window.
             if (settings.Settings.PinHash is not null)
             {
-                var lockScreen = new Views.PinPromptWindow(settings);
+                var lockScreen = new PinPromptWindow(settings);
                 // Blocks until the prompt closes; closing it without unlocking shuts down.
                 lockScreen.ShowDialog();
                 if (!lockScreen.Unlocked)
