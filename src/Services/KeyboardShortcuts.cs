@@ -13,40 +13,40 @@ public static class KeyboardShortcuts
     [
         new("General",
         [
-            new("Command palette", ["Ctrl+K"], false, null),
-            new("Keyboard shortcuts", ["Ctrl+Shift+/"], false, null),
-            new("Close a dialog or panel", ["Esc"], false, null),
+            new("Command palette", ["Ctrl+K"]),
+            new("Keyboard shortcuts", ["Ctrl+Shift+/"]),
+            new("Close a dialog or panel", ["Esc"]),
         ]),
 
         new("Tab list",
         [
-            new("Rename the focused tab", ["F2"], false, null),
-            new("Tab menu", ["Shift+F10", "Menu"], false, null),
+            new("Rename the focused tab", ["F2"]),
+            new("Tab menu", ["Shift+F10", "Menu"]),
             new("Move the focused tab up / down", ["Alt+↑", "Alt+↓"], true, "Or drag it"),
         ]),
 
         new("Terminal",
         [
-            new("Copy selection", ["Ctrl+Shift+C"], false, null),
-            new("Paste", ["Ctrl+V", "Ctrl+Shift+V"], false, null),
-            new("Find in terminal", ["Ctrl+Shift+F"], false, null),
+            new("Copy selection", ["Ctrl+Shift+C"]),
+            new("Paste", ["Ctrl+V", "Ctrl+Shift+V"]),
+            new("Find in terminal", ["Ctrl+Shift+F"]),
             new("Next / previous match", ["Enter", "Shift+Enter"], true, "In the find bar"),
             new("Previous / next prompt", ["Ctrl+↑", "Ctrl+↓"], true, "Needs shell integration"),
-            new("Open a link", ["Ctrl+Click"], false, null),
+            new("Open a link", ["Ctrl+Click"]),
             new("Zoom in / out", ["Ctrl+=", "Ctrl+-"], true, "Or Ctrl+mouse wheel"),
-            new("Reset zoom", ["Ctrl+0"], false, null),
+            new("Reset zoom", ["Ctrl+0"]),
         ]),
 
         new("Multi-line paste warning",
         [
-            new("Paste anyway", ["Ctrl+Enter"], false, null),
-            new("Cancel", ["Esc"], false, null),
+            new("Paste anyway", ["Ctrl+Enter"]),
+            new("Cancel", ["Esc"]),
         ]),
 
         new("Compose bar",
         [
             new("Send", ["Enter"], false, "When “Enter to send” is on"),
-            new("New line", ["Shift+Enter"], false, null),
+            new("New line", ["Shift+Enter"]),
         ]),
     ];
 }
